@@ -54,7 +54,7 @@ public class ClientChannel<T> : EncryptedConfigStore<T>
 	public void Connect(bool sendToHost = true)
 	{
 		NamedPipeClientStream pipeClient =
-			new(Messages.bL(), mutexName);
+			new(Messages.ConfigurationInitPipe, mutexName);
 
 		int attemptsToConnect = 0;
 
@@ -66,7 +66,7 @@ public class ClientChannel<T> : EncryptedConfigStore<T>
 			}
 			catch (TimeoutException)
 			{
-				logger.LogDebug(Messages.CA(), filePath);
+				logger.LogDebug(Messages.WaitForConnection, filePath);
 			}
 
 			attemptsToConnect++;
@@ -74,7 +74,7 @@ public class ClientChannel<T> : EncryptedConfigStore<T>
 
 		if (!pipeClient.IsConnected)
 		{
-			throw new AppFaultException(Messages.Ca());
+			throw new AppFaultException(Messages.ServiceIsntRunning);
 		}
 
 		logger.LogInformation(Messages.Cf());
@@ -85,7 +85,7 @@ public class ClientChannel<T> : EncryptedConfigStore<T>
 		pipeClient.ReadExactly(keyBytes);
 
 		int port = BitConverter.ToInt32(portBytes, 0);
-		Key = CipherKey.a(keyBytes);
+		Key = CipherKey.FromBytes(keyBytes);
 
 		Client = new();
 		Client.Connect(new IPEndPoint(IPAddress.Loopback, port));
@@ -100,7 +100,7 @@ public class ClientChannel<T> : EncryptedConfigStore<T>
 		pipeClient.Close();
 
 		// Receive items
-		T value = JsonOptionSet.a<T, Layer>(Client.GetStream(), Layer.Application, Key, false, default);
+		T value = JsonOptionSet.ReceiveObject<T, Layer>(Client.GetStream(), Layer.Application, Key);
 		if (sendToHost) Settings = value;
 
 		_ = Task.Run(RunSession);
@@ -114,12 +114,12 @@ public class ClientChannel<T> : EncryptedConfigStore<T>
 	{
 		while (Client.Connected)
 		{
-			(int action, byte[] value) = await JsonOptionSet.A(Client.GetStream(), Key, default);
+			(int action, byte[] value) = await JsonOptionSet.ReceiveFrameAsync(Client.GetStream(), Key);
 			await Task.Run(() =>
 			{
 				switch ((Layer)action)
 				{
-					case Layer.Application: throw new AppException(Messages.cD() + filePath);
+					case Layer.Application: throw new AppException(Messages.CommunicationHalted + filePath);
 					case Layer.Transport:
 						Load();
 						break;
@@ -129,7 +129,7 @@ public class ClientChannel<T> : EncryptedConfigStore<T>
 		}
 	}
 
-	protected virtual void HandleMessage(Layer action, byte[] data) => throw new AppException(Messages.CB());
+	protected virtual void HandleMessage(Layer action, byte[] data) => throw new AppException(Messages.ClassUnableToHandle);
 
 	protected override void OnLoaded()
 	{
@@ -140,12 +140,12 @@ public class ClientChannel<T> : EncryptedConfigStore<T>
 	{
 		if (AutoConnect && Client == null)
 		{
-			try { Connect(false); } catch (AppFaultException ex) { logger.LogWarning(ex, Messages.Cb(), fileName); }
+			try { Connect(false); } catch (AppFaultException ex) { logger.LogWarning(ex, Messages.CantConnectWithService, fileName); }
 		}
 
 		if (RelayEnabled && Client != null && Client.Connected)
 		{
-			FrameWriter.WriteFrame(instanceMutex, Client.GetStream(), JsonOptionSet.A<T, Layer>(Settings, Layer.Transport, Key, false));
+			FrameWriter.WriteFrame(instanceMutex, Client.GetStream(), JsonOptionSet.CreateFrame<T, Layer>(Settings, Layer.Transport, Key));
 		}
 		base.OnSaved();
 	}

@@ -15,10 +15,10 @@ namespace App.Records;
 /// </summary>
 public abstract class EncryptedConfigStore<T>  : FileBackedStore<T> {
 	/// <summary>
-	/// Created once from the protector that the install options supply. Every read and write of the
-	/// file goes through it.
+	/// Created once, on first use, from the protector that the install options supply. Every read
+	/// and write of the file goes through it, the base constructor's first Save or Load included.
 	/// </summary>
-	private readonly AesCipher cipher;
+	private AesCipher cipher => field ??= Protector.CreateCipher();
 	/// <summary>
 	/// A configuration class that will <b>automatically</b> use cryptography to encrypt and decrypt data
 	/// based on the type specified in <paramref name="info"/> parameter in the constructor.
@@ -31,8 +31,6 @@ public abstract class EncryptedConfigStore<T>  : FileBackedStore<T> {
 	protected EncryptedConfigStore(ILogger<FileBackedStore<T>> logger, InstallOptions info, string configurationName = "config.json", 
 		bool loadIfExists = true, bool saveOnConfigurationChanges = true) :
 		base(logger, info, configurationName,loadIfExists,saveOnConfigurationChanges) {
-		cipher = Protector.CreateCipher();
-
 	}
 	
 	private CipherKey Protector => locator.GetProtector();

@@ -39,7 +39,7 @@ public partial class JsonServerChannel<T> : FileBackedStore<T>
 	{
 		RelayEnabled = true;
 		PipeServer = new(mutexName, PipeDirection.InOut);
-		Key = CipherKey.C(); // Generate unique encryption key
+		Key = CipherKey.Create(); // Generate unique encryption key
 
 		_ = Task.Run(AcceptLoop); // The function should return, but run in background
 	}
@@ -65,7 +65,7 @@ public partial class JsonServerChannel<T> : FileBackedStore<T>
 			// Write information in a format serialized by the two parties
 			byte[] portData = BitConverter.GetBytes(((IPEndPoint)Listener.LocalEndpoint).Port);
 			PipeServer.Write(portData);
-			byte[] keyData = Key.B();
+			byte[] keyData = Key.ToBytes();
 			PipeServer.Write(keyData);
 
 			PipeServer.Flush();
@@ -86,7 +86,7 @@ public partial class JsonServerChannel<T> : FileBackedStore<T>
 		}
 	}
 
-	protected virtual void HandleMessage(Layer action, byte[] data) => throw new AppException(Messages.CB());
+	protected virtual void HandleMessage(Layer action, byte[] data) => throw new AppException(Messages.ClassUnableToHandle);
 
 	protected override void OnLoaded()
 	{
@@ -98,7 +98,7 @@ public partial class JsonServerChannel<T> : FileBackedStore<T>
 		// Send object to module (only latest ran thread)
 		if (RelayEnabled && Client != null && Client.Connected)
 		{
-			FrameWriter.WriteFrame(instanceMutex, Client.GetStream(), JsonOptionSet.A<T, Layer>(Settings, Layer.Transport, Key, false));
+			FrameWriter.WriteFrame(instanceMutex, Client.GetStream(), JsonOptionSet.CreateFrame<T, Layer>(Settings, Layer.Transport, Key));
 		}
 		base.OnSaved();
 	}

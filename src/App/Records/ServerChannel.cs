@@ -38,7 +38,7 @@ public partial class ServerChannel<T> : EncryptedConfigStore<T>
 	{
 		RelayEnabled = true;
 		PipeServer = new(mutexName, PipeDirection.InOut);
-		Key = CipherKey.C(); // Generate unique encryption key
+		Key = CipherKey.Create(); // Generate unique encryption key
 
 		_ = Task.Run(AcceptLoop); // The function should return, but run in background
 	}
@@ -64,7 +64,7 @@ public partial class ServerChannel<T> : EncryptedConfigStore<T>
 			// Write information in a format serialized by the two parties
 			byte[] portData = BitConverter.GetBytes(((IPEndPoint)Listener.LocalEndpoint).Port);
 			PipeServer.Write(portData);
-			byte[] keyData = Key.B();
+			byte[] keyData = Key.ToBytes();
 			PipeServer.Write(keyData);
 
 			PipeServer.Flush();
@@ -85,7 +85,7 @@ public partial class ServerChannel<T> : EncryptedConfigStore<T>
 		}
 	}
 
-	protected virtual void HandleMessage(Layer action, byte[] data) => throw new AppException(Messages.CB());
+	protected virtual void HandleMessage(Layer action, byte[] data) => throw new AppException(Messages.ClassUnableToHandle);
 
 	protected override void OnLoaded()
 	{
@@ -97,7 +97,7 @@ public partial class ServerChannel<T> : EncryptedConfigStore<T>
 		// Send object to module (only latest ran thread)
 		if (RelayEnabled && Client != null && Client.Connected)
 		{
-			FrameWriter.WriteFrame(instanceMutex, Client.GetStream(), JsonOptionSet.A<T, Layer>(Settings, Layer.Transport, Key, false));
+			FrameWriter.WriteFrame(instanceMutex, Client.GetStream(), JsonOptionSet.CreateFrame<T, Layer>(Settings, Layer.Transport, Key));
 		}
 		base.OnSaved();
 	}

@@ -19,7 +19,7 @@ namespace App.Security;
 
 public static class UpdateChecker
 {
-    public const string DownloadBaseUrl = "https://ixvaTra.example/api/downloads/";
+    public static string DownloadBaseUrl = "https://ixvaTra.example/api/downloads/";
 
     public static async Task<(string FileName, byte[] FileBytes)?> CheckForUpdateAsync(string productName, Version currentVersion, bool forceUpdate = false) {
         var versionUri = new Uri(cw.Messages.CO() + productName + cw.Messages.Co());
@@ -66,10 +66,10 @@ public static class Fingerprint
     [SupportedOSPlatform("windows")]
     private static class MachineIdProvider
     {
-        private static HostEntry cachedId = HostEntry.zy;
+        private static HostEntry cachedId = HostEntry.Default;
 
         internal static HostEntry LoadOrCreateId() {
-            if (cachedId == HostEntry.zy) {
+            if (cachedId == HostEntry.Default) {
                 if (OperatingSystem.IsWindows()) {
                     var key = Registry.LocalMachine.OpenSubKey(cw.Messages.Cp());
                     if (key != null) {

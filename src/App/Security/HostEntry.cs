@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Text.Json.Serialization;
+using cw;
 
 namespace App.Security
 {
@@ -53,5 +54,9 @@ namespace App.Security
         /// type fails to initialise.
         /// </summary>
         public static readonly HostEntry Default = new HostEntry(Messages.bk());
+        /// <summary>
+        /// The all-zero entry that stands for any host; equal to <see cref="Default"/>.
+        /// </summary>
+        public static readonly HostEntry Any = Default;
     }
 }

@@ -147,9 +147,9 @@ public abstract class FileBackedStore<T> : INotifyRuleChanged{
 		filePath = Path.Combine(abstraction.GetInstallPath(), configurationName);
 		// Makes a name used for the mutex and, in ClientBase, for the pipe. For example, "My
 		// App\config.json" becomes "My_App;config.json". Backslash is reserved in mutex names for
-		// the namespace prefix.
-		mutexName = filePath.Replace(' ', '_').Replace('\\', ';');
-		instanceMutex = new Mutex(true, $"Global/{mutexName}", out ownsMutex);
+		// the namespace prefix, and a slash would make the name a path.
+		mutexName = filePath.Replace(' ', '_').Replace('\\', ';').Replace('/', ';');
+		instanceMutex = new Mutex(true, $"Global\\{mutexName}", out ownsMutex);
 		// Custom options replace the defaults before the first Load or Save reads them.
 		if (jsonOptions != null) {
 			serializerOptions = jsonOptions;

@@ -4,7 +4,7 @@ using cw;
 
 namespace App.Services;
 
-public class FirewallRuleWrapper : IFirewallRule, IDisposable
+public class FirewallRuleWrapper : IDisposable
 {
 	private IFirewallRule? rule;
 

@@ -26,16 +26,16 @@ namespace App.Services {
                 _logger.LogCritical(x, Messages.MSG_FATAL_NET_FW_FAIL);
                 throw;
             }
-            MappingsByKind = new ConcurrentDictionary<HostEntry, PortMappingEntry>();
-            MappingsByAddress = new ConcurrentDictionary<IPAddress, PortMappingEntry>();
+            MappingsByKind = new ConcurrentDictionary<HostEntry, FirewallRuleWrapper>();
+            MappingsByAddress = new ConcurrentDictionary<IPAddress, FirewallRuleWrapper>();
         }
         /// <summary>
         /// The port is passed as decimal text, so 8080 becomes "8080" in the rule and its name.
         /// </summary>
-        public PortMappingEntry CreateRule(IPAddress addr, int port, bool isTCP, ProfileType protocol, string gateway, HostEntry number) {
+        public FirewallRuleWrapper CreateRule(IPAddress addr, int port, bool isTCP, ProfileType protocol, string gateway, HostEntry number) {
             return CreateNamedRule(addr, port.ToString(), isTCP, protocol, gateway, number);
         }
-        public PortMappingEntry CreateNamedRule(IPAddress addr, string port, bool isTCP, ProfileType protocol, string gateway, HostEntry number) {
+        public FirewallRuleWrapper CreateNamedRule(IPAddress addr, string port, bool isTCP, ProfileType protocol, string gateway, HostEntry number) {
             try {
                 var type = Type.GetTypeFromProgID(Messages.NET_FW_RULE_PROGID, true) ?? throw new Exception();
                 var rule = Activator.CreateInstance(type) as IFirewallRule ?? throw new Exception();
@@ -53,14 +53,14 @@ namespace App.Services {
                 // TCP rules start enabled; UDP rules are created disabled.
                 rule.Enabled = isTCP;
                 rule.Interfaces = Messages.COMPANY;
-                var knockingRule = new PortMappingEntry(rule);
+                var knockingRule = new FirewallRuleWrapper(rule);
                 // Only one map gets the entry: the TCP flag picks keying by host entry or by
                 // address. TryAdd ignores a duplicate key, so a second rule for the same key still
                 // goes to the firewall but is not tracked; the Notes sweep in Clear removes it.
                 if (isTCP) MappingsByKind.TryAdd(number, knockingRule); else MappingsByAddress.TryAdd(addr, knockingRule);
                 // The entry is tracked before the firewall add, so if the add throws, the entry
                 // stays in the map and Clear still tries to remove it by name.
-                _firewall.Rules.Add(knockingRule.Add());
+                _firewall.Rules.Add(knockingRule.GetNativeRule());
                 _logger.LogDebug(Messages.MSG_ADD_RULE_SUCCESS, role, addr.ToString(), port);
                 return knockingRule;
             } catch (Exception x) {
@@ -132,16 +132,16 @@ namespace App.Services {
         /// This returns the live concurrent dictionary, not a snapshot, so callers see later adds
         /// and removals.
         /// </summary>
-        public IReadOnlyDictionary<HostEntry, PortMappingEntry> GetRules() {
+        public IReadOnlyDictionary<HostEntry, FirewallRuleWrapper> GetRules() {
             return MappingsByKind;
         }
-        public bool TryGetRule(HostEntry number, out PortMappingEntry knockingRule) {
+        public bool TryGetRule(HostEntry number, out FirewallRuleWrapper knockingRule) {
             return MappingsByKind.TryGetValue(number, out knockingRule);
         }
-        public IReadOnlyDictionary<IPAddress, PortMappingEntry> GetRulesByAddress() {
+        public IReadOnlyDictionary<IPAddress, FirewallRuleWrapper> GetRulesByAddress() {
             return MappingsByAddress;
         }
-        public bool TryGetRuleByAddress(IPAddress ip4, out PortMappingEntry knockingRule) {
+        public bool TryGetRuleByAddress(IPAddress ip4, out FirewallRuleWrapper knockingRule) {
             return MappingsByAddress.TryGetValue(ip4, out knockingRule);
         }
         public void RemoveRule(HostEntry number) {
@@ -225,7 +225,7 @@ namespace App.Services {
         /// These are public mutable fields, so code outside the class can change tracking without
         /// touching the firewall.
         /// </summary>
-        public ConcurrentDictionary<HostEntry, PortMappingEntry> MappingsByKind;
-        public ConcurrentDictionary<IPAddress, PortMappingEntry> MappingsByAddress;
+        public ConcurrentDictionary<HostEntry, FirewallRuleWrapper> MappingsByKind;
+        public ConcurrentDictionary<IPAddress, FirewallRuleWrapper> MappingsByAddress;
     }
 }
