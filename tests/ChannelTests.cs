@@ -22,8 +22,8 @@ public class ChannelTests
 		int loaded = 0;
 		client.Loaded += (_, _) => loaded++;
 		service.Settings!.BlockPeriod = 99;
-		Until(() => client.Settings!.BlockPeriod == 99);
-		Assert.Equal(1, loaded);
+		Until(() => loaded == 1);
+		Assert.Equal(99, client.Settings!.BlockPeriod);
 	}
 
 	[Fact]
