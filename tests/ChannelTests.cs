@@ -1,3 +1,6 @@
+using System.IO.Pipes;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using App.Records;
@@ -10,8 +13,19 @@ namespace App.Tests;
 
 public class ChannelTests
 {
-	private static void AssertShared(FileBackedStore<ServerConfig> service, Func<FileBackedStore<ServerConfig>> connect)
+	private static void AssertShared(TempInstall install, FileBackedStore<ServerConfig> service, Func<FileBackedStore<ServerConfig>> connect)
 	{
+		// A connection that opens with a wrong byte is dropped, and the service goes on accepting.
+		using (var pipe = new NamedPipeClientStream(".", install.ConfigFile.Replace(' ', '_').Replace('\\', ';').Replace('/', ';')))
+		{
+			pipe.Connect(5000);
+			byte[] port = new byte[4];
+			pipe.ReadExactly(port);
+			using var knock = new TcpClient { ReceiveTimeout = 5000 };
+			knock.Connect(IPAddress.Loopback, BitConverter.ToInt32(port));
+			knock.GetStream().WriteByte(0);
+			Assert.Equal(-1, knock.GetStream().ReadByte());
+		}
 		service.Settings!.BlockAfterAttempts = 7;
 		var client = connect();
 		Assert.Equal(7, client.Settings!.BlockAfterAttempts);
@@ -30,7 +44,7 @@ public class ChannelTests
 	public void PlainServiceAndClientShareSettings()
 	{
 		var install = new TempInstall();
-		AssertShared(new JsonServerChannel<ServerConfig>(Log<ServerConfig>(), install),
+		AssertShared(install, new JsonServerChannel<ServerConfig>(Log<ServerConfig>(), install),
 			() => new ClientBase<ServerConfig>(Log<ServerConfig>(), install));
 	}
 
@@ -38,7 +52,7 @@ public class ChannelTests
 	public void EncryptedServiceAndClientShareSettings()
 	{
 		var install = new TempInstall();
-		AssertShared(new ServerChannel<ServerConfig>(Log<ServerConfig>(), install),
+		AssertShared(install, new ServerChannel<ServerConfig>(Log<ServerConfig>(), install),
 			() => new ClientChannel<ServerConfig>(Log<ServerConfig>(), install));
 	}
 
@@ -64,5 +78,33 @@ public class ChannelTests
 		Assert.Equal(7, JsonSerializer.Deserialize<ServerConfig>(payload)!.ListenerPort);
 		Assert.Equal(7, JsonOptionSet.ReceiveObject<ServerConfig, Layer>(new MemoryStream(frame), Layer.Transport, key).ListenerPort);
 		Assert.Throws<AppException>(() => JsonOptionSet.ReceiveObject<ServerConfig, Layer>(new MemoryStream(frame), Layer.Application, key));
+	}
+
+	private sealed class SlowStream : MemoryStream
+	{
+		public override void Write(ReadOnlySpan<byte> buffer)
+		{
+			base.Write(buffer[..2]);
+			Thread.Sleep(100);
+			base.Write(buffer[2..]);
+		}
+
+		public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken token = default)
+		{
+			base.Write(buffer.Span[..2]);
+			await Task.Delay(100, token);
+			base.Write(buffer.Span[2..]);
+		}
+	}
+
+	[Fact]
+	public void FramesWrittenTogetherDoNotInterleave()
+	{
+		var stream = new SlowStream();
+		using var mutex = new Mutex();
+		FrameWriter.WriteFrame(mutex, stream, [1, 1, 1, 1]);
+		FrameWriter.WriteFrame(mutex, stream, [2, 2, 2, 2]);
+		Until(() => stream.Length == 8);
+		Assert.Contains(Convert.ToHexString(stream.ToArray()), new[] { "0101010102020202", "0202020201010101" });
 	}
 }

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using App.Records;
 using App.Security;
+using App.Services;
 using ng.knock.server.lib;
 using static App.Tests.Wait;
 
@@ -67,5 +68,46 @@ public class StoreTests
 		var other = new ClientChannel<ServerConfig>(Log<ServerConfig>(), install, establishImmediately: false, enableVerboseLogging: true);
 		Assert.Equal(1234, other.Settings!.BlockPeriod);
 		Assert.Equal([3389], other.Settings.SecurePorts);
+	}
+
+	private static async Task AssertAsyncSaveAndLoad(FileBackedStore<ServerConfig> store, Func<FileBackedStore<ServerConfig>> reopen)
+	{
+		store.Settings!.ListenerPort = 7;
+		await store.SaveAsync();
+		var other = reopen();
+		Assert.Equal(7, other.Settings!.ListenerPort);
+
+		other.Settings.ListenerPort = 8;
+		await store.LoadAsync();
+		Assert.Equal(8, store.Settings!.ListenerPort);
+	}
+
+	[Fact]
+	public async Task AsyncSaveWritesTheFileAndAsyncLoadReadsIt()
+	{
+		var plain = new TempInstall();
+		await AssertAsyncSaveAndLoad(new ClientBase<ServerConfig>(Log<ServerConfig>(), plain, passive: false, loadIfPresent: true, saveOnConfigurationChanges: false),
+			() => new ClientBase<ServerConfig>(Log<ServerConfig>(), plain, passive: false, loadIfPresent: true));
+		var encrypted = new TempInstall();
+		await AssertAsyncSaveAndLoad(new ClientChannel<ServerConfig>(Log<ServerConfig>(), encrypted, establishImmediately: false, enableVerboseLogging: true, verifyTokenizedResponses: false),
+			() => new ClientChannel<ServerConfig>(Log<ServerConfig>(), encrypted, establishImmediately: false, enableVerboseLogging: true));
+	}
+
+	private static void AssertFailedSaveIsNotSaved(FileBackedStore<ServerConfig> store, string file)
+	{
+		int saved = 0;
+		store.Saved += (_, _) => saved++;
+		using (File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None))
+			Assert.ThrowsAny<IOException>(() => { store.Settings!.ListenerPort = 9; });
+		Assert.Equal(0, saved);
+	}
+
+	[Fact]
+	public void SaveThatCannotWriteThrowsAndRaisesNoSaved()
+	{
+		var plain = new TempInstall();
+		AssertFailedSaveIsNotSaved(new ClientBase<ServerConfig>(Log<ServerConfig>(), plain, passive: false, loadIfPresent: true), plain.ConfigFile);
+		var encrypted = new TempInstall();
+		AssertFailedSaveIsNotSaved(new ClientChannel<ServerConfig>(Log<ServerConfig>(), encrypted, establishImmediately: false, enableVerboseLogging: true), encrypted.ConfigFile);
 	}
 }

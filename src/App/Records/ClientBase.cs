@@ -69,7 +69,7 @@ public class ClientBase<T> : FileBackedStore<T> {
 	public void Connect(bool load = true) {
 		// The first argument is the server name. The pipe name is the normalized file path, so the
 		// service serves one pipe per configuration file.
-		NamedPipeClientStream pipeClient = new NamedPipeClientStream(Messages.ConfigurationInitPipe,mutexName);
+		using NamedPipeClientStream pipeClient = new NamedPipeClientStream(Messages.ConfigurationInitPipe,mutexName);
 		int times = 0;
 		// Up to seven attempts of 100 ms each, about 700 ms in total, before the service counts as
 		// not running.
@@ -99,7 +99,10 @@ public class ClientBase<T> : FileBackedStore<T> {
 		client.Connect(new IPEndPoint(IPAddress.Loopback, port));
 		// One-byte handshake: the service must echo 0x2A before any framed message is read.
 		client.GetStream().WriteByte(0x2A);
-		if(client.GetStream().ReadByte() != 0x2A) throw new AppException();
+		if(client.GetStream().ReadByte() != 0x2A) {
+			client.Dispose();
+			throw new AppException();
+		}
 		pipeClient.Close();
 		// The first frame always carries the current settings. With load false it is still read,
 		// which keeps the frame order intact, and then discarded.

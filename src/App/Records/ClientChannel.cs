@@ -53,7 +53,7 @@ public class ClientChannel<T> : EncryptedConfigStore<T>
 	/// <param name="sendToHost">If true, stores the received object as the current settings. Otherwise, it is discarded.</param>
 	public void Connect(bool sendToHost = true)
 	{
-		NamedPipeClientStream pipeClient =
+		using NamedPipeClientStream pipeClient =
 			new(Messages.ConfigurationInitPipe, mutexName);
 
 		int attemptsToConnect = 0;
@@ -93,7 +93,10 @@ public class ClientChannel<T> : EncryptedConfigStore<T>
 		// Authenticate as a client
 		Client.GetStream().WriteByte(42);
 		if (Client.GetStream().ReadByte() != 42)
+		{
+			Client.Dispose();
 			throw new AppException();
+		}
 
 		logger.LogDebug(Messages.CG());
 

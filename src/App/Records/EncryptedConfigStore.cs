@@ -47,11 +47,10 @@ public abstract class EncryptedConfigStore<T>  : FileBackedStore<T> {
 		}
 		catch (IOException ioException) {
 			logger.LogWarning(ioException, Messages.CantWriteFile, filePath);
+			throw;
 		}
-		finally {
-			OnSaved();
-			logger.LogInformation(Messages.SavedFile, filePath);
-		}
+		OnSaved();
+		logger.LogInformation(Messages.SavedFile, filePath);
 	}
 	
 	/// <inheritdoc/>
@@ -80,7 +79,7 @@ public abstract class EncryptedConfigStore<T>  : FileBackedStore<T> {
 	}
 	
 	/// <inheritdoc/>
-	protected internal override async Task SaveAsync() {
+	protected internal override async Task LoadAsync() {
 		// Same steps as Load with an asynchronous read. Decryption and parsing stay synchronous.
 		if (Settings != null) {
 			logger.LogWarning(Messages.FileInMemory);
@@ -103,7 +102,7 @@ public abstract class EncryptedConfigStore<T>  : FileBackedStore<T> {
 	}
 	
 	/// <inheritdoc/>
-	protected internal override async Task LoadAsync() {
+	protected internal override async Task SaveAsync() {
 		// Same steps as Save, with asynchronous encryption and writing.
 		try {
 			await using var fileData = File.Open(filePath, FileMode.Create, FileAccess.Write);
@@ -113,10 +112,9 @@ public abstract class EncryptedConfigStore<T>  : FileBackedStore<T> {
 		}
 		catch (IOException ioException) {
 			logger.LogWarning(ioException, Messages.CantWriteFile, filePath);
+			throw;
 		}
-		finally {
-			OnSaved();
-			logger.LogInformation(Messages.SavedFile, filePath);
-		}
+		OnSaved();
+		logger.LogInformation(Messages.SavedFile, filePath);
 	}
 }

@@ -1,16 +1,24 @@
 namespace App.Records;
 
 /// <summary>
-/// Writes data to a stream in the background and flushes it.
+/// Writes data to a stream in the background and flushes it, one frame at a time under the mutex.
 /// </summary>
 public static class FrameWriter
 {
 	public static void WriteFrame(Mutex mutex, Stream stream, byte[] data)
 	{
-		_ = Task.Run(async () =>
+		_ = Task.Run(() =>
 		{
-			await stream.WriteAsync(data);
-			await stream.FlushAsync();
+			mutex.WaitOne();
+			try
+			{
+				stream.Write(data);
+				stream.Flush();
+			}
+			finally
+			{
+				mutex.ReleaseMutex();
+			}
 		});
 	}
 }

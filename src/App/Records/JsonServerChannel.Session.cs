@@ -14,7 +14,7 @@ public partial class JsonServerChannel<T>
 	/// </summary>
 	private async Task RunSession()
 	{
-		TcpClient client = Client;
+		using TcpClient client = Client;
 		NetworkStream stream = client.GetStream();
 		try
 		{

@@ -47,7 +47,6 @@ public partial class JsonServerChannel<T> : FileBackedStore<T>
 	/// <summary>
 	/// Continually search for incoming client connections.
 	/// </summary>
-	/// <exception cref="AppException">A nonstandard connection was sent by the module pipe.</exception>
 	private async Task AcceptLoop()
 	{
 		while (true)
@@ -73,12 +72,18 @@ public partial class JsonServerChannel<T> : FileBackedStore<T>
 
 			// Wait for client applications to connect
 			Client = await Listener.AcceptTcpClientAsync();
+			Listener.Stop();
 
 			logger.LogDebug(Messages.cF(), fileName);
 
 			// Authenticate as a server
+			// A wrong first byte drops that connection only, and the loop waits for the next one.
 			if (Client.GetStream().ReadByte() != 42)
-				throw new AppException(Messages.cf());
+			{
+				logger.LogWarning(Messages.cf());
+				Client.Dispose();
+				continue;
+			}
 
 			Client.GetStream().WriteByte(42);
 

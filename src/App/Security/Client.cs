@@ -23,7 +23,7 @@ public static class UpdateChecker
 
     public static async Task<(string FileName, byte[] FileBytes)?> CheckForUpdateAsync(string productName, Version currentVersion, bool forceUpdate = false) {
         var versionUri = new Uri(cw.Messages.CO() + productName + cw.Messages.Co());
-        var client = new HttpClient();
+        using var client = new HttpClient();
 
         var versionResponse = await client.GetAsync(versionUri);
         versionResponse.EnsureSuccessStatusCode();
@@ -71,7 +71,7 @@ public static class Fingerprint
         internal static HostEntry LoadOrCreateId() {
             if (cachedId == HostEntry.Default) {
                 if (OperatingSystem.IsWindows()) {
-                    var key = Registry.LocalMachine.OpenSubKey(cw.Messages.Cp());
+                    using var key = Registry.LocalMachine.OpenSubKey(cw.Messages.Cp());
                     if (key != null) {
                         cachedId = new((string)key.GetValue(cw.Messages.BD()));
                     } else {
@@ -79,11 +79,11 @@ public static class Fingerprint
                         var hwid = HashText(ReadComponent1() + ReadComponent2() + ReadComponent3() + ReadComponent4() + ReadComponent5() + ReadComponent6());
 
                         cachedId = new(hwid);
-                        key = Registry.LocalMachine.CreateSubKey(cw.Messages.Cp());
-                        key.SetValue(cw.Messages.BD(), hwid);
+                        using var created = Registry.LocalMachine.CreateSubKey(cw.Messages.Cp());
+                        created.SetValue(cw.Messages.BD(), hwid);
                     }
                 } else if (OperatingSystem.IsLinux()) {
-                    var proc = new Process {
+                    using var proc = new Process {
                         StartInfo = new ProcessStartInfo {
                             FileName = cw.Messages.CQ(),
                             Arguments = cw.Messages.Cq(),
@@ -215,7 +215,7 @@ public static class Fingerprint
 
     public static List<IPAddress> ResolveLocalAddresses(IPAddress ipAddr) {
         var result = new List<IPAddress>(1);
-        if (ipAddr != IPAddress.Any) {
+        if (!ipAddr.Equals(IPAddress.Any)) {
             result.Add(ipAddr);
         } else {
             var remoteHost = Dns.GetHostEntry(Dns.GetHostName());

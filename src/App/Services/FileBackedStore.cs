@@ -211,21 +211,20 @@ public abstract class FileBackedStore<T> : INotifyRuleChanged{
 	/// Writes <see cref="Settings"/> to the configuration file.
 	/// </summary>
 	protected internal virtual void Save() {
-		// FileMode.Create truncates the file when it is opened. Only IOException is caught here,
-		// so serializer errors propagate after the finally block.
+		// FileMode.Create truncates the file when it is opened. IOException is logged and rethrown,
+		// and serializer errors propagate as they are.
 		try {
 			using FileStream jsonOutput = File.Open(filePath,FileMode.Create,FileAccess.Write);
 			JsonSerializer.Serialize(jsonOutput,Settings,serializerOptions);
 		}
 		catch (IOException ioException) {
 			logger.LogWarning(ioException,Messages.CantWriteFile,filePath);
+			throw;
 		}
-		finally {
-			// Saved is raised and success is logged even when the write threw, so subscribers such
-			// as the ClientBase push still run.
-			OnSaved();
-			logger.LogInformation(Messages.SavedFile,filePath);
-		}
+		// Saved is raised and success is logged only once the write went through, so subscribers
+		// such as the ClientBase push never send what the file doesn't hold.
+		OnSaved();
+		logger.LogInformation(Messages.SavedFile,filePath);
 	}
 	
 	/// <summary>
@@ -261,7 +260,7 @@ public abstract class FileBackedStore<T> : INotifyRuleChanged{
 	/// <summary>
 	/// Asynchronously reads the configuration file into <see cref="Settings"/>.
 	/// </summary>
-	protected internal virtual async Task SaveAsync() {
+	protected internal virtual async Task LoadAsync() {
 		// Same steps as Load. A null document throws, and IOException is wrapped in AppException.
 		if (Settings != null) {
 			logger.LogWarning(Messages.FileInMemory);
@@ -285,19 +284,18 @@ public abstract class FileBackedStore<T> : INotifyRuleChanged{
 	/// <summary>
 	/// Asynchronously writes <see cref="Settings"/> to the configuration file.
 	/// </summary>
-	protected internal virtual async Task LoadAsync() {
-		// Same steps as Save. The file is truncated on open, and only IOException is logged.
+	protected internal virtual async Task SaveAsync() {
+		// Same steps as Save. The file is truncated on open, and IOException is logged and rethrown.
 		try {
 			await using FileStream jsonOutput = File.Open(filePath,FileMode.Create,FileAccess.Write);
 			await JsonSerializer.SerializeAsync(jsonOutput,Settings,serializerOptions);
 		}
 		catch (IOException ioException) {
 			logger.LogWarning(ioException,Messages.CantWriteFile,filePath);
+			throw;
 		}
-		finally {
-			OnSaved();
-			logger.LogInformation(Messages.SavedFile,filePath);
-		}
+		OnSaved();
+		logger.LogInformation(Messages.SavedFile,filePath);
 	}
 	/// <summary>
 	/// Notifies subscribers that this class is currently loaded in memory.

@@ -153,6 +153,7 @@ namespace App.Services {
                     throw new KeyNotFoundException(Messages.MSG_RULE_NOT_FOUND_STASH + $"{number}" + Messages.OR_SUFFIX);
                 _firewall.Rules.Remove(knockingRule.Name);
                 _logger.LogInformation(Messages.MSG_REMOVE_RULE_SUCCESS, knockingRule.Name);
+                knockingRule.Dispose();
             } catch (Exception x) {
                 _logger.LogError(x, Messages.MSG_REMOVE_RULE_FAIL, number);
                 throw;
@@ -191,6 +192,7 @@ namespace App.Services {
                 }
                 _firewall.Rules.Remove(knockingRule.Name);
                 _logger.LogInformation(Messages.MSG_REMOVE_RULE_SUCCESS, knockingRule.Name);
+                knockingRule.Dispose();
             } catch (Exception x) {
                 _logger.LogError(x, Messages.MSG_REMOVE_RULE_FAIL, ip4);
                 throw;
