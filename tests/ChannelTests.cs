@@ -1,6 +1,7 @@
 using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using App.Records;
@@ -54,6 +55,21 @@ public class ChannelTests
 		var install = new TempInstall();
 		AssertShared(install, new ServerChannel<ServerConfig>(Log<ServerConfig>(), install),
 			() => new ClientChannel<ServerConfig>(Log<ServerConfig>(), install));
+	}
+
+	[Fact]
+	public void ClientStopsReadingWhenTheServiceCloses()
+	{
+		var install = new TempInstall();
+		var service = new JsonServerChannel<ServerConfig>(Log<ServerConfig>(), install);
+		var log = new ErrorCount<ServerConfig>();
+		new ClientBase<ServerConfig>(log, install);
+
+		((TcpClient)typeof(JsonServerChannel<ServerConfig>).GetField("Client", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service)!).Dispose();
+
+		Until(() => log.Errors > 0);
+		Thread.Sleep(200);
+		Assert.Equal(1, log.Errors);
 	}
 
 	[Fact]

@@ -32,3 +32,17 @@ static class Wait
 		}
 	}
 }
+
+/// <summary>
+/// Counts the errors a store logs.
+/// </summary>
+sealed class ErrorCount<T> : ILogger<FileBackedStore<T>>
+{
+	public int Errors;
+	public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+	public bool IsEnabled(LogLevel level) => true;
+	public void Log<TState>(LogLevel level, EventId id, TState state, Exception? error, Func<TState, Exception?, string> format)
+	{
+		if (level == LogLevel.Error) Interlocked.Increment(ref Errors);
+	}
+}

@@ -118,7 +118,8 @@ public class ClientBase<T> : FileBackedStore<T> {
 	/// </summary>
 	protected virtual async Task ReceiveLoopAsync() {
 		// Every error is logged and the loop goes on while the socket reports connected. This
-		// includes the AppException thrown for an Application frame.
+		// includes the AppException thrown for an Application frame. The loop ends when the
+		// service closes the connection, as the socket still reports connected then.
 		while (client.Connected) {
 			try {
 				(int id, byte[] data) = await JsonOptionSet.ReceiveFrameAsync(client.GetStream(),cipherKey);
@@ -142,6 +143,7 @@ public class ClientBase<T> : FileBackedStore<T> {
 			}
 			catch (Exception error) {
 				logger.LogError(error,Messages.CantReadBytes,filePath);
+				if (error is EndOfStreamException) break;
 			}
 		}
 	}
