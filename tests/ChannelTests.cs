@@ -14,10 +14,10 @@ namespace App.Tests;
 
 public class ChannelTests
 {
-	private static void AssertShared(TempInstall install, FileBackedStore<ServerConfig> service, Func<FileBackedStore<ServerConfig>> connect)
+	private static void AssertShared(FileBackedStore<ServerConfig> service, Func<FileBackedStore<ServerConfig>> connect)
 	{
 		// A connection that opens with a wrong byte is dropped, and the service goes on accepting.
-		using (var pipe = new NamedPipeClientStream(".", install.ConfigFile.Replace(' ', '_').Replace('\\', ';').Replace('/', ';')))
+		using (var pipe = new NamedPipeClientStream(".", (string)typeof(FileBackedStore<ServerConfig>).GetField("mutexName", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service)!))
 		{
 			pipe.Connect(5000);
 			byte[] port = new byte[4];
@@ -45,7 +45,7 @@ public class ChannelTests
 	public void PlainServiceAndClientShareSettings()
 	{
 		var install = new TempInstall();
-		AssertShared(install, new JsonServerChannel<ServerConfig>(Log<ServerConfig>(), install),
+		AssertShared(new JsonServerChannel<ServerConfig>(Log<ServerConfig>(), install),
 			() => new ClientBase<ServerConfig>(Log<ServerConfig>(), install));
 	}
 
@@ -53,7 +53,7 @@ public class ChannelTests
 	public void EncryptedServiceAndClientShareSettings()
 	{
 		var install = new TempInstall();
-		AssertShared(install, new ServerChannel<ServerConfig>(Log<ServerConfig>(), install),
+		AssertShared(new ServerChannel<ServerConfig>(Log<ServerConfig>(), install),
 			() => new ClientChannel<ServerConfig>(Log<ServerConfig>(), install));
 	}
 
