@@ -6,41 +6,28 @@ namespace App.Services;
 // The Windows firewall's COM types (netfw.h), as PortMappingManager and FirewallRuleWrapper call them.
 
 /// <summary>
-/// INetFwRule. Members stand in INetFwRule's slot order; where a member's name differs, the
-/// comment names the slot it fills.
+/// INetFwRule, its members in slot order.
 /// </summary>
 [ComImport, Guid("AF230D27-BABA-4E42-ACED-F524F22CFCE2"), InterfaceType(ComInterfaceType.InterfaceIsDual)]
 public interface IFirewallRule
 {
 	[DispId(1)] string Name { get; set; }
 	[DispId(2)] string Description { get; set; }
-	// ApplicationName
-	[DispId(3)] string ApplicationPath { get; set; }
-	// serviceName
-	[DispId(4)] string ServiceName { get; set; }
-	// Protocol
-	[DispId(5)] int ProtocolNumber { get; set; }
-	// LocalPorts
-	[DispId(6)] string LocalAddresses { get; set; }
-	// RemotePorts
-	[DispId(7)] string RemoteAddresses { get; set; }
-	// LocalAddresses
-	[DispId(8)] string LocalPorts { get; set; }
-	// RemoteAddresses
-	[DispId(9)] string RemotePorts { get; set; }
-	// IcmpTypesAndCodes
-	[DispId(10)] string Grouping { get; set; }
+	[DispId(3)] string ApplicationName { get; set; }
+	[DispId(4)] string serviceName { get; set; }
+	[DispId(5)] int Protocol { get; set; }
+	[DispId(6)] string LocalPorts { get; set; }
+	[DispId(7)] string RemotePorts { get; set; }
+	[DispId(8)] string LocalAddresses { get; set; }
+	[DispId(9)] string RemoteAddresses { get; set; }
+	[DispId(10)] string IcmpTypesAndCodes { get; set; }
 	[DispId(11)] TrafficDirection Direction { get; set; }
-	// Interfaces
-	[DispId(12)] object f { get; set; }
-	// InterfaceTypes
-	[DispId(13)] string Interfaces { get; set; }
+	[DispId(12)] object Interfaces { get; set; }
+	[DispId(13)] string InterfaceTypes { get; set; }
 	[DispId(14)] bool Enabled { get; set; }
-	// Grouping
-	[DispId(15)] string Notes { get; set; }
+	[DispId(15)] string Grouping { get; set; }
 	[DispId(16)] int Profiles { get; set; }
-	// EdgeTraversal
-	[DispId(17)] bool LogDropped { get; set; }
+	[DispId(17)] bool EdgeTraversal { get; set; }
 	[DispId(18)] RuleAction Action { get; set; }
 }
 

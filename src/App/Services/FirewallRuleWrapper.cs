@@ -23,22 +23,22 @@ public class FirewallRuleWrapper : IDisposable
 
 	public string Name { get => GetNativeRule().Name; set => GetNativeRule().Name = value; }
 	public string Description { get => GetNativeRule().Description; set => GetNativeRule().Description = value; }
-	public string ApplicationName { get => GetNativeRule().ApplicationPath; set => GetNativeRule().ApplicationPath = value; }
-	public string serviceName { get => GetNativeRule().ServiceName; set => GetNativeRule().ServiceName = value; }
+	public string ApplicationName { get => GetNativeRule().ApplicationName; set => GetNativeRule().ApplicationName = value; }
+	public string serviceName { get => GetNativeRule().serviceName; set => GetNativeRule().serviceName = value; }
 
-	public int Protocol { get => GetNativeRule().ProtocolNumber; set => GetNativeRule().ProtocolNumber = value; }
-	public string LocalPorts { get => GetNativeRule().LocalAddresses; set => GetNativeRule().LocalAddresses = value; }
-	public string RemotePorts { get => GetNativeRule().RemoteAddresses; set => GetNativeRule().RemoteAddresses = value; }
-	public string LocalAddresses { get => GetNativeRule().LocalPorts; set => GetNativeRule().LocalPorts = value; }
-	public string RemoteAddresses { get => GetNativeRule().RemotePorts; set => GetNativeRule().RemotePorts = value; }
-	public string IcmpTypesAndCodes { get => GetNativeRule().Grouping; set => GetNativeRule().Grouping = value; }
+	public int Protocol { get => GetNativeRule().Protocol; set => GetNativeRule().Protocol = value; }
+	public string LocalPorts { get => GetNativeRule().LocalPorts; set => GetNativeRule().LocalPorts = value; }
+	public string RemotePorts { get => GetNativeRule().RemotePorts; set => GetNativeRule().RemotePorts = value; }
+	public string LocalAddresses { get => GetNativeRule().LocalAddresses; set => GetNativeRule().LocalAddresses = value; }
+	public string RemoteAddresses { get => GetNativeRule().RemoteAddresses; set => GetNativeRule().RemoteAddresses = value; }
+	public string IcmpTypesAndCodes { get => GetNativeRule().IcmpTypesAndCodes; set => GetNativeRule().IcmpTypesAndCodes = value; }
 	public TrafficDirection Direction { get => GetNativeRule().Direction; set => GetNativeRule().Direction = value; }
-	public object Interfaces { get => GetNativeRule().f; set => GetNativeRule().f = value; }
-	public string InterfaceTypes { get => GetNativeRule().Interfaces; set => GetNativeRule().Interfaces = value; }
+	public object Interfaces { get => GetNativeRule().Interfaces; set => GetNativeRule().Interfaces = value; }
+	public string InterfaceTypes { get => GetNativeRule().InterfaceTypes; set => GetNativeRule().InterfaceTypes = value; }
 	public bool Enabled { get => GetNativeRule().Enabled; set => GetNativeRule().Enabled = value; }
-	public string Grouping { get => GetNativeRule().Notes; set => GetNativeRule().Notes = value; }
+	public string Grouping { get => GetNativeRule().Grouping; set => GetNativeRule().Grouping = value; }
 	public int Profiles { get => GetNativeRule().Profiles; set => GetNativeRule().Profiles = value; }
-	public bool EdgeTraversal { get => GetNativeRule().LogDropped; set => GetNativeRule().LogDropped = value; }
+	public bool EdgeTraversal { get => GetNativeRule().EdgeTraversal; set => GetNativeRule().EdgeTraversal = value; }
 	public RuleAction Action { get => GetNativeRule().Action; set => GetNativeRule().Action = value; }
 
 	public HostEntry RuleId;

@@ -32,32 +32,32 @@ namespace App.Services {
         /// <summary>
         /// The port is passed as decimal text, so 8080 becomes "8080" in the rule and its name.
         /// </summary>
-        public FirewallRuleWrapper CreateRule(IPAddress addr, int port, bool isTCP, ProfileType protocol, string gateway, HostEntry number) {
-            return CreateNamedRule(addr, port.ToString(), isTCP, protocol, gateway, number);
+        public FirewallRuleWrapper CreateRule(IPAddress addr, int port, bool isTCP, ProfileType protocol, string gateway, HostEntry ruleId) {
+            return CreateNamedRule(addr, port.ToString(), isTCP, protocol, gateway, ruleId);
         }
-        public FirewallRuleWrapper CreateNamedRule(IPAddress addr, string port, bool isTCP, ProfileType protocol, string gateway, HostEntry number) {
+        public FirewallRuleWrapper CreateNamedRule(IPAddress addr, string port, bool isTCP, ProfileType protocol, string gateway, HostEntry ruleId) {
             try {
                 var type = Type.GetTypeFromProgID(Messages.NET_FW_RULE_PROGID, true) ?? throw new Exception();
                 var rule = Activator.CreateInstance(type) as IFirewallRule ?? throw new Exception();
                 rule.Action = isTCP ? RuleAction.Allow : RuleAction.Block;
-                rule.Description = number.ToString();
-                rule.ProtocolNumber = (int) protocol;
-                rule.LocalAddresses = port;
-                rule.Notes = _instance;
-                rule.RemotePorts = addr.ToString();
+                rule.Description = ruleId.ToString();
+                rule.Protocol = (int) protocol;
+                rule.LocalPorts = port;
+                rule.Grouping = _instance;
+                rule.RemoteAddresses = addr.ToString();
                 var role = isTCP ? Messages.TCP_SERVER : Messages.UDP_SERVER;
                 // For HostEntry.Any the rule name ends with the address; otherwise it ends with
                 // the gateway.
-                var target = number == HostEntry.Any ? addr.ToString() : gateway;
+                var target = ruleId == HostEntry.Any ? addr.ToString() : gateway;
                 rule.Name = $"{_instance}{Messages.RULE_SEPARATOR}{role}{Messages.RULE_SEPARATOR}{Enum.GetName(protocol)}{Messages.RULE_SEPARATOR}{port}{Messages.RULE_SEPARATOR}{target}"; // https://docs.microsoft.com/en-us/windows/win32/api/netfw/nf-netfw-inetfwservice-get_rules#remarks
                 // TCP rules start enabled; UDP rules are created disabled.
                 rule.Enabled = isTCP;
-                rule.Interfaces = Messages.COMPANY;
+                rule.InterfaceTypes = Messages.COMPANY;
                 var knockingRule = new FirewallRuleWrapper(rule);
                 // Only one map gets the entry: the TCP flag picks keying by host entry or by
                 // address. TryAdd ignores a duplicate key, so a second rule for the same key still
-                // goes to the firewall but is not tracked; the Notes sweep in Clear removes it.
-                if (isTCP) MappingsByKind.TryAdd(number, knockingRule); else MappingsByAddress.TryAdd(addr, knockingRule);
+                // goes to the firewall but is not tracked; the Grouping sweep in Clear removes it.
+                if (isTCP) MappingsByKind.TryAdd(ruleId, knockingRule); else MappingsByAddress.TryAdd(addr, knockingRule);
                 // The entry is tracked before the firewall add, so if the add throws, the entry
                 // stays in the map and Clear still tries to remove it by name.
                 _firewall.Rules.Add(knockingRule.GetNativeRule());
@@ -73,16 +73,15 @@ namespace App.Services {
                 var type = Type.GetTypeFromProgID(Messages.NET_FW_RULE_PROGID, true) ?? throw new Exception();
                 var rule = Activator.CreateInstance(type) as IFirewallRule ?? throw new Exception();
                 rule.Action = RuleAction.Allow;
-                // 17 is the IP protocol number for UDP.
-                rule.ProtocolNumber = 17;
-                rule.LocalAddresses = port.ToString();
-                rule.Notes = _instance;
-                rule.RemotePorts = Messages.ANY_ADDRESS;
+                rule.Protocol = (int) ProfileType.UDP;
+                rule.LocalPorts = port.ToString();
+                rule.Grouping = _instance;
+                rule.RemoteAddresses = Messages.ANY_ADDRESS;
                 // IPAddress.Any maps to the wildcard value instead of its text form.
-                rule.LocalPorts = addr.Equals(IPAddress.Any) ? Messages.ANY_ADDRESS : addr.ToString();
+                rule.LocalAddresses = addr.Equals(IPAddress.Any) ? Messages.ANY_ADDRESS : addr.ToString();
                 rule.Name = $"{Messages.RULE_PREFIX}{_instance}{Messages.RULE_SEPARATOR}{port}{Messages.STEALTH_SUFFIX}";
                 rule.Enabled = true;
-                rule.Interfaces = Messages.COMPANY;
+                rule.InterfaceTypes = Messages.COMPANY;
                 _firewall.Rules.Add(rule);
                 _logger.LogDebug(Messages.MSG_ADD_BLOCKING_RULE_SUCCESS);
             } catch (Exception x) {
@@ -112,10 +111,10 @@ namespace App.Services {
                 // Matching rules are collected first and removed in a second loop, so the firewall
                 // collection is not changed while it is being enumerated.
                 var bannedRules = new List<IFirewallRule>();
-                // This sweep catches every rule whose Notes carry this instance but which neither
+                // This sweep catches every rule whose Grouping carries this instance but which neither
                 // map holds, such as rules from RemoveAddressPort or untracked duplicates.
                 foreach (IFirewallRule rule in _firewall.Rules) {
-                    if (rule.Notes == _instance) {
+                    if (rule.Grouping == _instance) {
                          bannedRules.Add(rule);
                     }
                 }
@@ -135,8 +134,8 @@ namespace App.Services {
         public IReadOnlyDictionary<HostEntry, FirewallRuleWrapper> GetRules() {
             return MappingsByKind;
         }
-        public bool TryGetRule(HostEntry number, out FirewallRuleWrapper knockingRule) {
-            return MappingsByKind.TryGetValue(number, out knockingRule);
+        public bool TryGetRule(HostEntry ruleId, out FirewallRuleWrapper knockingRule) {
+            return MappingsByKind.TryGetValue(ruleId, out knockingRule);
         }
         public IReadOnlyDictionary<IPAddress, FirewallRuleWrapper> GetRulesByAddress() {
             return MappingsByAddress;
@@ -144,42 +143,42 @@ namespace App.Services {
         public bool TryGetRuleByAddress(IPAddress ip4, out FirewallRuleWrapper knockingRule) {
             return MappingsByAddress.TryGetValue(ip4, out knockingRule);
         }
-        public void RemoveRule(HostEntry number) {
+        public void RemoveRule(HostEntry ruleId) {
             try {
                 // The entry leaves the map before the firewall removal, so if that removal throws,
                 // the rule is no longer tracked here. A missing key throws KeyNotFoundException,
                 // which is logged and rethrown.
-                if (!MappingsByKind.TryRemove(number, out var knockingRule)) 
-                    throw new KeyNotFoundException(Messages.MSG_RULE_NOT_FOUND_STASH + $"{number}" + Messages.OR_SUFFIX);
+                if (!MappingsByKind.TryRemove(ruleId, out var knockingRule)) 
+                    throw new KeyNotFoundException(Messages.MSG_RULE_NOT_FOUND_STASH + $"{ruleId}" + Messages.OR_SUFFIX);
                 _firewall.Rules.Remove(knockingRule.Name);
                 _logger.LogInformation(Messages.MSG_REMOVE_RULE_SUCCESS, knockingRule.Name);
                 knockingRule.Dispose();
             } catch (Exception x) {
-                _logger.LogError(x, Messages.MSG_REMOVE_RULE_FAIL, number);
+                _logger.LogError(x, Messages.MSG_REMOVE_RULE_FAIL, ruleId);
                 throw;
             }
         }
-        public void EnableRule(HostEntry number) {
+        public void EnableRule(HostEntry ruleId) {
             try {
                 // Enable and disable only change the tracked entry's flag. A missing key throws,
                 // and the exception is logged and rethrown.
-                if (!MappingsByKind.TryGetValue(number, out var knockingRule)) {
-                    throw new KeyNotFoundException(Messages.MSG_ENABLE_RULE_NOT_FOUND + $"{number}" + Messages.OR_SUFFIX);
+                if (!MappingsByKind.TryGetValue(ruleId, out var knockingRule)) {
+                    throw new KeyNotFoundException(Messages.MSG_ENABLE_RULE_NOT_FOUND + $"{ruleId}" + Messages.OR_SUFFIX);
                 }
                 knockingRule.Enabled = true;
             } catch (Exception x) {
-                _logger.LogError(x, Messages.MSG_ENABLE_RULE_FAIL, number);
+                _logger.LogError(x, Messages.MSG_ENABLE_RULE_FAIL, ruleId);
                 throw;
             }
         }
-        public void DisableRule(HostEntry number) {
+        public void DisableRule(HostEntry ruleId) {
             try {
-                if (!MappingsByKind.TryGetValue(number, out var knockingRule)) {
-                    throw new KeyNotFoundException(Messages.MSG_DISABLE_RULE_NOT_FOUND + $"{number}" + Messages.OR_SUFFIX);
+                if (!MappingsByKind.TryGetValue(ruleId, out var knockingRule)) {
+                    throw new KeyNotFoundException(Messages.MSG_DISABLE_RULE_NOT_FOUND + $"{ruleId}" + Messages.OR_SUFFIX);
                 }
                 knockingRule.Enabled = false;
             } catch (Exception x) {
-                _logger.LogError(x, Messages.MSG_DISABLE_RULE_FAIL, number);
+                _logger.LogError(x, Messages.MSG_DISABLE_RULE_FAIL, ruleId);
                 throw;
             }
         }
