@@ -26,7 +26,7 @@ public class StoreTests
 
 		Assert.Equal(["VerboseLogging"], changed);
 		Assert.Equal(1, saved);
-		var reader = new ClientBase<ClientConfig>(Log<ClientConfig>(), install, passive: false, loadIfPresent: true);
+		var reader = new ClientBase<ClientConfig>(Log<ClientConfig>(), install, establishImmediately: false, loadIfPresent: true);
 		Assert.True(reader.Settings!.VerboseLogging);
 	}
 
@@ -48,11 +48,11 @@ public class StoreTests
 	public void JsonStoreErrorPaths()
 	{
 		var install = new TempInstall();
-		Assert.Null(new ClientBase<ClientConfig>(Log<ClientConfig>(), install, passive: false).Settings);
+		Assert.Null(new ClientBase<ClientConfig>(Log<ClientConfig>(), install, establishImmediately: false).Settings);
 		Assert.False(File.Exists(install.ConfigFile));
 
 		File.WriteAllText(install.ConfigFile, "null");
-		Assert.Throws<AppException>(() => new ClientBase<ClientConfig>(Log<ClientConfig>(), install, passive: false, loadIfPresent: true));
+		Assert.Throws<AppException>(() => new ClientBase<ClientConfig>(Log<ClientConfig>(), install, establishImmediately: false, loadIfPresent: true));
 	}
 
 	[Fact]
@@ -65,7 +65,7 @@ public class StoreTests
 		service.Settings.BlockPeriod = 1234;
 
 		Assert.DoesNotContain("BlockPeriod", Encoding.UTF8.GetString(File.ReadAllBytes(install.ConfigFile)));
-		var other = new ClientChannel<ServerConfig>(Log<ServerConfig>(), install, establishImmediately: false, enableVerboseLogging: true);
+		var other = new ClientChannel<ServerConfig>(Log<ServerConfig>(), install, establishImmediately: false, loadIfPresent: true);
 		Assert.Equal(1234, other.Settings!.BlockPeriod);
 		Assert.Equal([3389], other.Settings.SecurePorts);
 	}
@@ -86,11 +86,11 @@ public class StoreTests
 	public async Task AsyncSaveWritesTheFileAndAsyncLoadReadsIt()
 	{
 		var plain = new TempInstall();
-		await AssertAsyncSaveAndLoad(new ClientBase<ServerConfig>(Log<ServerConfig>(), plain, passive: false, loadIfPresent: true, saveOnConfigurationChanges: false),
-			() => new ClientBase<ServerConfig>(Log<ServerConfig>(), plain, passive: false, loadIfPresent: true));
+		await AssertAsyncSaveAndLoad(new ClientBase<ServerConfig>(Log<ServerConfig>(), plain, establishImmediately: false, loadIfPresent: true, saveOnConfigurationChanges: false),
+			() => new ClientBase<ServerConfig>(Log<ServerConfig>(), plain, establishImmediately: false, loadIfPresent: true));
 		var encrypted = new TempInstall();
-		await AssertAsyncSaveAndLoad(new ClientChannel<ServerConfig>(Log<ServerConfig>(), encrypted, establishImmediately: false, enableVerboseLogging: true, verifyTokenizedResponses: false),
-			() => new ClientChannel<ServerConfig>(Log<ServerConfig>(), encrypted, establishImmediately: false, enableVerboseLogging: true));
+		await AssertAsyncSaveAndLoad(new ClientChannel<ServerConfig>(Log<ServerConfig>(), encrypted, establishImmediately: false, loadIfPresent: true, saveOnConfigurationChanges: false),
+			() => new ClientChannel<ServerConfig>(Log<ServerConfig>(), encrypted, establishImmediately: false, loadIfPresent: true));
 	}
 
 	private static void AssertFailedSaveIsNotSaved(FileBackedStore<ServerConfig> store, string file)
@@ -106,8 +106,8 @@ public class StoreTests
 	public void SaveThatCannotWriteThrowsAndRaisesNoSaved()
 	{
 		var plain = new TempInstall();
-		AssertFailedSaveIsNotSaved(new ClientBase<ServerConfig>(Log<ServerConfig>(), plain, passive: false, loadIfPresent: true), plain.ConfigFile);
+		AssertFailedSaveIsNotSaved(new ClientBase<ServerConfig>(Log<ServerConfig>(), plain, establishImmediately: false, loadIfPresent: true), plain.ConfigFile);
 		var encrypted = new TempInstall();
-		AssertFailedSaveIsNotSaved(new ClientChannel<ServerConfig>(Log<ServerConfig>(), encrypted, establishImmediately: false, enableVerboseLogging: true), encrypted.ConfigFile);
+		AssertFailedSaveIsNotSaved(new ClientChannel<ServerConfig>(Log<ServerConfig>(), encrypted, establishImmediately: false, loadIfPresent: true), encrypted.ConfigFile);
 	}
 }

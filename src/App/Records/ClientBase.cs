@@ -35,18 +35,18 @@ public class ClientBase<T> : FileBackedStore<T> {
 	/// <param name="logger">The logger used to log class activities.</param>
 	/// <param name="info">The service information.</param>
 	/// <param name="configurationName">The configuration file name.</param>
-	/// <param name="passive">Determines if this instance should connect to the service when it is constructed -or- when the data is saved.</param>
+	/// <param name="establishImmediately">Determines if this instance should connect to the service when it is constructed -or- when the data is saved.</param>
 	/// <param name="loadIfPresent">Determines if any existing file should be loaded into memory at the constructor -OR- if a new file should be created.</param>
 	/// <param name="saveOnConfigurationChanges">Determines if it should write to the file when property values are changed (<see cref="FileBackedStore{T}.autoSave" /> field)</param>
 	/// <param name="jsonOptions">Specifies the <see cref="JsonSerializerOptions"/></param>
-	public ClientBase(ILogger<FileBackedStore<T>> logger, InstallOptions info, string configurationName = "config.json", bool passive = true,
+	public ClientBase(ILogger<FileBackedStore<T>> logger, InstallOptions info, string configurationName = "config.json", bool establishImmediately = true,
 		bool loadIfPresent = false, bool saveOnConfigurationChanges = true,JsonSerializerOptions? jsonOptions = null) :
 		base(logger, info, configurationName,loadIfPresent,saveOnConfigurationChanges,jsonOptions) {
 		// Pushing to the service is always on. autoConnect also makes OnSaved try to connect while
 		// no client exists.
 		pushEnabled = true;
-		autoConnect = passive;
-		if (passive) {
+		autoConnect = establishImmediately;
+		if (establishImmediately) {
 			try {
 				Connect();
 			}

@@ -25,11 +25,11 @@ public class ClientChannel<T> : EncryptedConfigStore<T>
 	protected bool RelayEnabled;
 
 	/// <param name="logger">The logger.</param>
-	/// <param name="key">The installation options.</param>
+	/// <param name="info">The installation options.</param>
 	/// <param name="configFile">The configuration file to use if not default.</param>
 	/// <param name="establishImmediately">Connect to the host right away and whenever saving without a connection.</param>
-	public ClientChannel(ILogger<FileBackedStore<T>> logger, InstallOptions key, string configFile = "config.json", bool establishImmediately = true, bool enableVerboseLogging = false, bool verifyTokenizedResponses = true)
-		: base(logger, key, configFile, enableVerboseLogging, verifyTokenizedResponses)
+	public ClientChannel(ILogger<FileBackedStore<T>> logger, InstallOptions info, string configFile = "config.json", bool establishImmediately = true, bool loadIfPresent = false, bool saveOnConfigurationChanges = true)
+		: base(logger, info, configFile, loadIfPresent, saveOnConfigurationChanges)
 	{
 		RelayEnabled = true;
 		AutoConnect = establishImmediately;
@@ -50,8 +50,8 @@ public class ClientChannel<T> : EncryptedConfigStore<T>
 	/// <summary>
 	/// Implementation when manually connecting to host server.
 	/// </summary>
-	/// <param name="sendToHost">If true, stores the received object as the current settings. Otherwise, it is discarded.</param>
-	public void Connect(bool sendToHost = true)
+	/// <param name="load">If true, stores the received object as the current settings. Otherwise, it is discarded.</param>
+	public void Connect(bool load = true)
 	{
 		using NamedPipeClientStream pipeClient =
 			new(Messages.ConfigurationInitPipe, mutexName);
@@ -104,7 +104,7 @@ public class ClientChannel<T> : EncryptedConfigStore<T>
 
 		// Receive items
 		T value = JsonOptionSet.ReceiveObject<T, Layer>(Client.GetStream(), Layer.Application, Key);
-		if (sendToHost) Settings = value;
+		if (load) Settings = value;
 
 		_ = Task.Run(RunSession);
 	}

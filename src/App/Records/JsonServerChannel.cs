@@ -29,13 +29,13 @@ public partial class JsonServerChannel<T> : FileBackedStore<T>
 	/// Multithreaded implementation to start host server.
 	/// </summary>
 	/// <param name="logger">The logger.</param>
-	/// <param name="key">The installation options.</param>
+	/// <param name="info">The installation options.</param>
 	/// <param name="configFile">The configuration file to load.</param>
 	/// <param name="jsonOptions">The serializer options to use for the configuration file.</param>
 	public JsonServerChannel(
-	  ILogger<FileBackedStore<T>> logger, InstallOptions key, string configFile = "config.json", bool enableVerboseLogging = true, 
-	  bool verifyTokenizedResponses = true, System.Text.Json.JsonSerializerOptions? jsonOptions = null
-	) : base(logger, key, configFile, enableVerboseLogging, verifyTokenizedResponses, jsonOptions)
+	  ILogger<FileBackedStore<T>> logger, InstallOptions info, string configFile = "config.json", bool loadIfPresent = true, 
+	  bool saveOnConfigurationChanges = true, System.Text.Json.JsonSerializerOptions? jsonOptions = null
+	) : base(logger, info, configFile, loadIfPresent, saveOnConfigurationChanges, jsonOptions)
 	{
 		RelayEnabled = true;
 		PipeServer = new(mutexName, PipeDirection.InOut);

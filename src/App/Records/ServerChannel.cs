@@ -29,12 +29,12 @@ public partial class ServerChannel<T> : EncryptedConfigStore<T>
 	/// Multithreaded implementation to start host server.
 	/// </summary>
 	/// <param name="logger">The logger.</param>
-	/// <param name="key">The installation options.</param>
+	/// <param name="info">The installation options.</param>
 	/// <param name="configFile">The configuration file to load.</param>
 	public ServerChannel(
-	  ILogger<FileBackedStore<T>> logger, InstallOptions key, string configFile = "config.json", bool enableVerboseLogging = true, 
-	  bool verifyTokenizedResponses = true)
-		: base(logger, key, configFile, enableVerboseLogging, verifyTokenizedResponses)
+	  ILogger<FileBackedStore<T>> logger, InstallOptions info, string configFile = "config.json", bool loadIfPresent = true, 
+	  bool saveOnConfigurationChanges = true)
+		: base(logger, info, configFile, loadIfPresent, saveOnConfigurationChanges)
 	{
 		RelayEnabled = true;
 		PipeServer = new(mutexName, PipeDirection.InOut);
