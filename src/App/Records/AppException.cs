@@ -6,10 +6,10 @@ namespace App.Records;
 public class AppException : Exception
 {
     public AppException() { }
-    public AppException(string r) : base(r) { }
+    public AppException(string message) : base(message) { }
     /// <summary>
     /// Keeps the underlying cause as InnerException for callers to inspect.
     /// </summary>
-    public AppException(string r, Exception s) : base(r, s) { }
-    protected AppException(System.Runtime.Serialization.SerializationInfo r, System.Runtime.Serialization.StreamingContext s) { }
+    public AppException(string message, Exception innerException) : base(message, innerException) { }
+    protected AppException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) { }
 }

@@ -9,10 +9,10 @@ namespace App.Services;
 public class AppFaultException : App.Records.AppException
 {
     public AppFaultException() { }
-    public AppFaultException(string f) : base(f) { }
+    public AppFaultException(string message) : base(message) { }
     /// <summary>
     /// Wraps the original error as InnerException; a catch for AppException also catches this type.
     /// </summary>
-    public AppFaultException(string f, Exception h) : base(f, h) { }
-    protected AppFaultException(System.Runtime.Serialization.SerializationInfo f, System.Runtime.Serialization.StreamingContext h) : base(f, h) { }
+    public AppFaultException(string message, Exception innerException) : base(message, innerException) { }
+    protected AppFaultException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context) { }
 }

@@ -39,9 +39,9 @@ public class Server : INotifyPropertyChanged
     [Browsable(false)]
     public CipherKey EncryptionKey { get; init; }
 
-    public Server(IPAddress iP, int port, string? hostName, DateTime added, bool enabled, CipherKey encryptionKey)
+    public Server(IPAddress ip, int port, string? hostName, DateTime added, bool enabled, CipherKey encryptionKey)
     {
-        IP = iP;
+        IP = ip;
         Port = port;
         HostName = hostName;
         Added = added;
@@ -105,8 +105,7 @@ public class Server : INotifyPropertyChanged
     /// </summary>
     public static byte[] CreateRequest(IPAddress externalAddress, IPAddress internalAddress, string hostname, int port, CipherKey key)
     {
-        var body = JsonSerializer.SerializeToUtf8Bytes<ServerRequest>(new ServerRequest(externalAddress, internalAddress, hostname, port, key), JsonOptionSet.Default);
-        return body;
+        return JsonSerializer.SerializeToUtf8Bytes<ServerRequest>(new ServerRequest(externalAddress, internalAddress, hostname, port, key), JsonOptionSet.Default);
     }
 
     public static async Task<Server> ParseRequestAsync(byte[] request, AddressType type, bool hostLookup = false)
