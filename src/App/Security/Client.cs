@@ -113,8 +113,7 @@ public static class Fingerprint
             var hex = string.Empty;
 
             for (var i = 0; i < bytes.Length; i++) {
-                var b = bytes[i];
-                var value = (int)b;
+                var value = bytes[i];
 
                 var x = value & 15;
                 var y = (value >> 4) & 15;

@@ -17,7 +17,7 @@ namespace App.Security
         public HostEntry(string value)
         {
             ArgumentNullException.ThrowIfNull(value, Messages.Bq());
-            if (!(value.Length == 39)) throw new FormatException(Messages.bJ());
+            if (value.Length != 39) throw new FormatException(Messages.bJ());
             this.Value = value;
         }
         public byte[] ToBytes() => Encoding.UTF8.GetBytes(this.Value);
@@ -26,20 +26,10 @@ namespace App.Security
             ArgumentNullException.ThrowIfNull(bytes, Messages.bj());
             // Checks bytes, not characters; multi-byte UTF-8 input decodes to fewer than 39
             // characters and the constructor then throws.
-            if (!(bytes.Length == 39)) throw new FormatException(Messages.bK());
+            if (bytes.Length != 39) throw new FormatException(Messages.bK());
             return new HostEntry(Encoding.UTF8.GetString(bytes));
         }
-        public override bool Equals(object obj)
-        {
-            bool result;
-            if (obj is HostEntry)
-            {
-                HostEntry other = (HostEntry)obj;
-                result = Equals(other);
-            }
-            else result = false;
-            return result;
-        }
+        public override bool Equals(object obj) => obj is HostEntry other && Equals(other);
         public override string ToString() => this.Value;
         /// <summary>
         /// Hashes the same string that Equals compares, so equal entries always share a hash code.
