@@ -17,7 +17,7 @@ public class ChannelTests
 	private static void AssertShared(FileBackedStore<ServerConfig> service, Func<FileBackedStore<ServerConfig>> connect)
 	{
 		// A connection that opens with a wrong byte is dropped, and the service goes on accepting.
-		using (var pipe = new NamedPipeClientStream(".", (string)typeof(FileBackedStore<ServerConfig>).GetField("mutexName", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service)!))
+		using (var pipe = new NamedPipeClientStream(cw.Messages.ConfigurationInitPipe, (string)typeof(FileBackedStore<ServerConfig>).GetField("mutexName", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service)!))
 		{
 			pipe.Connect(5000);
 			byte[] port = new byte[4];
